@@ -73,7 +73,7 @@ namespace MisaDex
 
             if (serverEndPoint == null)
             {
-                IPEndPoint fileServerEndpoint = new IPEndPoint(Dns.GetHostEntry("update-server.example").AddressList[0], 3111);
+                IPEndPoint fileServerEndpoint = new IPEndPoint(Dns.GetHostEntry(Settings.UpdateHost).AddressList[0], 3111);
                 updater.fileServerConnection.StartClient(fileServerEndpoint);
             }
             else

@@ -55,6 +55,7 @@ namespace MisaDex
         public static int AutoLogInterval = 0;
         public static bool CheckUpdateOnStartup = true;
         public static string LastHost = "game-server.example";
+        public static string UpdateHost = "update-server.example";
         public static int LastJoinPort = 8500;
         public static int HistoryLength = 200;
         public static int ScrollBufferLength = 3000;
@@ -179,6 +180,7 @@ namespace MisaDex
             writer.WriteStartElement("Settings");
 
             writer.WriteElementString("LastHost", LastHost);
+            writer.WriteElementString("UpdateHost", UpdateHost);
             writer.WriteElementString("LastJoinPort", LastJoinPort.ToString());
             writer.WriteElementString("AutoLogInterval", AutoLogInterval.ToString());
             writer.WriteElementString("CheckUpdateOnStartup", CheckUpdateOnStartup.ToString());
@@ -385,6 +387,9 @@ namespace MisaDex
                         break;
                     case "LastHost":
                         LastHost = node.InnerText;
+                        break;
+                    case "UpdateHost":
+                        UpdateHost = node.InnerText;
                         break;
                     case "AutoLogInterval":
                         if (int.TryParse(node.InnerText, out TempInt))

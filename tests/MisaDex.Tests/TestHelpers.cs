@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+// Settings and TcpConnection.CountRequiredBytes are static, so no two tests may run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MisaDex.Tests
+{
+    static class TestHelpers
+    {
+        /// <summary>
+        /// Points Settings at a new empty folder and empties its lists.
+        /// </summary>
+        public static string UseTempSettingsFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "MisaDexTest" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Settings.strMisaDexFilePath = dir;
+            Settings.strMisaDexFilesFolderPath = dir + @"\Files\";
+            Settings.strUpdateBatchFileNamePath = dir + @"\Update_MisaDex.bat";
+            Settings.RecentMuds.Clear();
+            Settings.AllMuds.Clear();
+            Settings.Aliases.Clear();
+            Settings.Actions.Clear();
+            return dir;
+        }
+
+        /// <summary>
+        /// Pumps this thread's messages until the condition holds or the time is up.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+    }
+}
