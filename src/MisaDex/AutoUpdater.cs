@@ -29,6 +29,11 @@ namespace MisaDex
         public long CurrentByteOfFileSend = 0;
         public long TotalBytesOfFileSend = 0;
 
+        static AutoUpdater()
+        {
+            TcpConnection.CountRequiredBytes += GetRequiredByteCount;
+        }
+
         public AutoUpdater(Form1 form)             
         {
             this.MainForm = form;
@@ -99,7 +104,7 @@ namespace MisaDex
 
         public void ClickOnUpdateMenuItem(object sender, EventArgs e)
         {
-            MainForm.RemoveKeyFromMenu("UpdateCheckCannotConnect");
+            MainForm.RemoveKeyFromMenu("UpdateCheckCouldNotConnect");
 
             ToolStripItem[] itemArray = MainForm.FindMenuItems("UpdateCheckAvailable");
 

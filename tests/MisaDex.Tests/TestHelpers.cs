@@ -3,10 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Xunit;
-
-// Settings and TcpConnection.CountRequiredBytes are static, so no two tests may run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MisaDex.Tests
 {
