@@ -349,9 +349,9 @@ namespace MisaDex
 
             // Get the List of Nodes in the Document
             XmlNodeList nodeLst = settings.GetElementsByTagName("Settings");
-            // GetElementsByTagName returns an empty list rather than null, so with no Settings
-            // element Item(0) yields null and reading root.ChildNodes throws.
-            if (nodeLst == null)
+            // GetElementsByTagName returns an empty list rather than null; with no Settings
+            // element the values held are kept.
+            if (nodeLst.Count == 0)
             {
                 return;
             }
@@ -545,9 +545,9 @@ namespace MisaDex
                             break;
                     }
                 }
-                // Uses greater-than, so loading stops only after MaxMuds + 1 entries, e.g. 65001
-                // with the default.
-                if (AllMuds.Count > MaxMuds)
+                // As with the recent list, at most MaxMuds entries are read, e.g. 65000 with the
+                // default.
+                if (AllMuds.Count >= MaxMuds)
                     break;
             }
         }

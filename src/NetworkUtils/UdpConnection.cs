@@ -112,6 +112,7 @@ namespace NetworkUtils
             try
             {
                 this.udpClient = new UdpClient(clientEndPoint);
+                this.udpClient.Connect(m_serverEndPoint);
                 this.m_RemoteUdpIpEndPoint = clientEndPoint;
             }
             catch (Exception ex)

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -39,6 +43,23 @@ namespace MisaDex.Tests
                 Thread.Sleep(10);
             }
             return true;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A TcpConnection server starts listening on a thread of its own.
+        /// </summary>
+        public static bool WaitForTcpListener(int port)
+        {
+            return WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port));
         }
     }
 }

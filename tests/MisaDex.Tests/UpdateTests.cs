@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
@@ -19,7 +18,7 @@ namespace MisaDex.Tests
     {
         string served = TestHelpers.UseTempSettingsFolder();
         string settingsDir = TestHelpers.UseTempSettingsFolder();
-        int port = FreePort();
+        int port = TestHelpers.FreePort();
         UpdateServer server;
         Form1 form;
 
@@ -28,7 +27,7 @@ namespace MisaDex.Tests
             Settings.CheckUpdateOnStartup = false;
             server = new UpdateServer(served, port);
             server.Start();
-            Assert.True(TestHelpers.WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port)));
+            Assert.True(TestHelpers.WaitForTcpListener(port));
             form = new Form1();
             form.Show();
         }
@@ -37,15 +36,6 @@ namespace MisaDex.Tests
         {
             form.Close();
             server.Stop();
-        }
-
-        static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         bool HasItem(string key)
@@ -91,7 +81,7 @@ namespace MisaDex.Tests
         [Fact]
         public void RefusedConnectionShowsCouldNotConnectForTenSeconds()
         {
-            form.Updater.CheckForUpdates(new IPEndPoint(IPAddress.Loopback, FreePort()));
+            form.Updater.CheckForUpdates(new IPEndPoint(IPAddress.Loopback, TestHelpers.FreePort()));
             Assert.True(TestHelpers.WaitFor(() => HasItem("UpdateCheckCouldNotConnect")));
             Assert.False(TestHelpers.WaitFor(() => !HasItem("UpdateCheckCouldNotConnect"), 9000));
             Assert.True(TestHelpers.WaitFor(() => !HasItem("UpdateCheckCouldNotConnect"), 3000));
