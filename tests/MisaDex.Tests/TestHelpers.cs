@@ -12,13 +12,19 @@ namespace MisaDex.Tests
 {
     static class TestHelpers
     {
+        public static string NewTempFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "MisaDexTest" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         /// <summary>
         /// Points Settings at a new empty folder and empties its lists.
         /// </summary>
         public static string UseTempSettingsFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "MisaDexTest" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = NewTempFolder();
             Settings.strMisaDexFilePath = dir;
             Settings.strMisaDexFilesFolderPath = dir + @"\Files\";
             Settings.strUpdateBatchFileNamePath = dir + @"\Update_MisaDex.bat";

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Stubs;
@@ -16,7 +15,7 @@ namespace MisaDex.Tests
     /// </summary>
     public class UpdateTests : IDisposable
     {
-        string served = TestHelpers.UseTempSettingsFolder();
+        string served = TestHelpers.NewTempFolder();
         string settingsDir = TestHelpers.UseTempSettingsFolder();
         int port = TestHelpers.FreePort();
         UpdateServer server;
@@ -43,9 +42,9 @@ namespace MisaDex.Tests
             return form.FindMenuItems(key).Length > 0;
         }
 
-        void CheckForUpdates(int serverPort)
+        void CheckForUpdates()
         {
-            form.Updater.CheckForUpdates(new IPEndPoint(IPAddress.Loopback, serverPort));
+            form.Updater.CheckForUpdates(new IPEndPoint(IPAddress.Loopback, port));
             // On loopback the whole check takes a few milliseconds: pump messages for a second.
             TestHelpers.WaitFor(() => false, 1000);
             Assert.False(HasItem("UpdateCheck"));
@@ -55,7 +54,7 @@ namespace MisaDex.Tests
         public void SameExeServedIsUpToDate()
         {
             File.Copy(Assembly.GetEntryAssembly().Location, Path.Combine(served, "MisaDex.exe"));
-            CheckForUpdates(port);
+            CheckForUpdates();
             Assert.False(HasItem("UpdateCheckAvailable"));
             Assert.Null(form.Updater.fileServerConnection);
         }
@@ -63,7 +62,7 @@ namespace MisaDex.Tests
         [Fact]
         public void MissingExeIsNotFound()
         {
-            CheckForUpdates(port);
+            CheckForUpdates();
             Assert.False(HasItem("UpdateCheckAvailable"));
             Assert.Null(form.Updater.fileServerConnection);
         }
@@ -72,7 +71,7 @@ namespace MisaDex.Tests
         public void ChangedExeShowsTheYellowUpdateItem()
         {
             File.WriteAllBytes(Path.Combine(served, "MisaDex.exe"), new byte[] { 1, 2, 3 });
-            CheckForUpdates(port);
+            CheckForUpdates();
             ToolStripItem item = form.FindMenuItems("UpdateCheckAvailable").Single();
             Assert.Equal("   Update available, click to update.", item.Text);
             Assert.Equal(System.Drawing.Color.Yellow, item.BackColor);
@@ -93,7 +92,7 @@ namespace MisaDex.Tests
             byte[] exe = new byte[3 * UpdateServer.CHUNK_SIZE + 500];
             new Random(1).NextBytes(exe);
             File.WriteAllBytes(Path.Combine(served, "MisaDex.exe"), exe);
-            CheckForUpdates(port);
+            CheckForUpdates();
 
             // Returns when the download has closed the dialog.
             form.FindMenuItems("UpdateCheckAvailable").Single().PerformClick();
@@ -115,7 +114,7 @@ namespace MisaDex.Tests
         public void CancelSendsFileCancelAndClosesTheConnection()
         {
             File.WriteAllBytes(Path.Combine(served, "MisaDex.exe"), new byte[2000 * UpdateServer.CHUNK_SIZE]);
-            CheckForUpdates(port);
+            CheckForUpdates();
 
             Timer timer = new Timer { Interval = 1 };
             timer.Tick += delegate
