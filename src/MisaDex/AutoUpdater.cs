@@ -78,8 +78,8 @@ namespace MisaDex
 
             if (serverEndPoint == null)
             {
-                IPEndPoint fileServerEndpoint = new IPEndPoint(Dns.GetHostEntry(Settings.UpdateHost).AddressList[0], 3111);
-                updater.fileServerConnection.StartClient(fileServerEndpoint);
+                // A name that does not resolve fails the connection like a refused one.
+                updater.fileServerConnection.StartClient(Settings.UpdateHost, 3111);
             }
             else
                 updater.fileServerConnection.StartClient(serverEndPoint);
@@ -253,7 +253,8 @@ namespace MisaDex
             int nDataStartByte = 0;
             GetFileDataIndentedByteLength(message, ref nNumBytes, ref nDataStartByte);
 
-            return nNumBytes;
+            // The chunk's header comes before its data bytes.
+            return nDataStartByte + nNumBytes;
         }
 
         static public void GetFileDataIndentedByteLength(byte[] message, ref int nNumBytes, ref int nDataStartByte)

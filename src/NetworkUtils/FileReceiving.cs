@@ -20,14 +20,14 @@ namespace NetworkUtils
 
 		/// <summary>
 		/// Saves and clears once FileBytes holds at least nTotalBytes, creating the directory
-		/// first. FileBytes must be set.
+		/// first when the name has one. FileBytes must be set.
 		/// </summary>
 		public bool CheckFileDone()
 		{
 			if (FileBytes.Length >= nTotalBytes)
 			{
 				string strDir = Path.GetDirectoryName(FilenameWithPath);
-				if (! Directory.Exists(strDir)) Directory.CreateDirectory(strDir);
+				if (strDir != "" && ! Directory.Exists(strDir)) Directory.CreateDirectory(strDir);
 				File.WriteAllBytes(FilenameWithPath, FileBytes);
 				Clear();
 				return true;

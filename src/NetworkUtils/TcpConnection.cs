@@ -80,8 +80,8 @@ namespace NetworkUtils
 		}
 
 		/// <summary>
-		/// m_bKeepRunning is cleared first so the loops exit on their next check. The fields are
-		/// nulled so a later start creates fresh objects.
+		/// m_bKeepRunning is cleared first so the loops exit on their next check; a later start sets
+		/// it again. The fields are nulled so a later start creates fresh objects.
 		/// </summary>
 		public void Stop()
 		{
@@ -157,7 +157,8 @@ namespace NetworkUtils
 			m_Purpose = TcpPurposes.TcpClient;
 			if (serverEndPoint == null)
 			{
-				m_serverEndPoint = new IPEndPoint(Ip, TcpPort);
+				// A host name that did not resolve leaves Ip null; the connect then fails.
+				m_serverEndPoint = Ip == null ? null : new IPEndPoint(Ip, TcpPort);
 			}
 			else
 			{
@@ -182,6 +183,7 @@ namespace NetworkUtils
 			// DivideByZeroException. Call a Setup overload before starting.
 			if (START_BYTE == 0xff) { int n = 0; int j = 7 / n; }
 			m_bConnectionFailed = false;
+			m_bKeepRunning = true;
 			switch (m_Purpose)
 			{
 				case TcpPurposes.TcpServer:
@@ -309,7 +311,17 @@ namespace NetworkUtils
 						byte[] temp = new byte[nBytesThisBuffer];
 						System.Buffer.BlockCopy(split, 0, temp, 0, nBytesThisBuffer);
 						byte[] fromSocket = new byte[DEFAULT_BUF_SIZE];
-						int nFromSocket = clientStream.Read(fromSocket, 0, DEFAULT_BUF_SIZE);
+						int nFromSocket = 0;
+						try
+						{
+							nFromSocket = clientStream.Read(fromSocket, 0, DEFAULT_BUF_SIZE);
+						}
+						catch
+						{
+							// The packet is dropped; the zero count below reports the disconnect.
+							nBytesThisPacket = 0;
+							break;
+						}
 						nBytesThisPacket += nFromSocket;
 						split = new byte[nBytesThisPacket];
 						System.Buffer.BlockCopy(temp, 0, split, 0, temp.Length);
@@ -324,14 +336,14 @@ namespace NetworkUtils
 						}
 						catch
 						{
-							ReportDisconnect(tcpClient);
+							// Nothing was read, so the zero count below reports the disconnect.
 							break;
 						}
 					}
 				}
 				while (clientStream.DataAvailable);
 
-				// A read returning 0 bytes means the peer closed the connection.
+				// A read returning 0 bytes, or failing, means the connection has closed.
 				if (nBytesThisPacket == 0)
 				{
 					ReportDisconnect(tcpClient);

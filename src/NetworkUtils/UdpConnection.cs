@@ -78,6 +78,7 @@ namespace NetworkUtils
         private void StartConnection(Action<UdpConnection, UdpClient, byte[]> RcvMethod)
         {
             m_bConnectionFailed = false;
+            KeepRunning = true;
             // Each start adds the handler again, so starting twice with one method delivers every
             // message twice.
             OnReceiveMessageEvent += RcvMethod;
@@ -112,13 +113,14 @@ namespace NetworkUtils
             try
             {
                 this.udpClient = new UdpClient(clientEndPoint);
-                this.udpClient.Connect(m_serverEndPoint);
                 this.m_RemoteUdpIpEndPoint = clientEndPoint;
             }
             catch (Exception ex)
             {
                 string err = ex.ToString();
                 Console.WriteLine(err);
+                m_bConnectionFailed = true;
+                return;
             }
 
             this.m_RemoteUdpIpEndPoint = clientEndPoint;
@@ -130,7 +132,18 @@ namespace NetworkUtils
         private void ListenForUdpClients()
         {
             IPEndPoint serverEndPoint = new IPEndPoint(IPAddress.Any, this.UdpServerPort);
-            udpListener = new UdpClient(this.UdpServerPort);
+            try
+            {
+                udpListener = new UdpClient(this.UdpServerPort);
+            }
+            catch (Exception ex)
+            {
+                // The port is taken. This runs on its own thread, so the failure is flagged here.
+                string err = ex.ToString();
+                Console.WriteLine(err);
+                m_bConnectionFailed = true;
+                return;
+            }
             byte[] rcvBuffer = new byte[1024 * 4];
 
             ASCIIEncoding ASCIIEncoder = new ASCIIEncoding();
@@ -151,6 +164,7 @@ namespace NetworkUtils
                     ReportDisconnect(null);
                     string err = ex.ToString();
                     Console.WriteLine(err);
+                    continue;
                 }
                 
                 if (OnReceiveMessageEvent != null)
@@ -255,13 +269,11 @@ namespace NetworkUtils
                 return;
             }
 
-            // Bytes are decoded and re-encoded as ASCII, so any byte above 127 goes out as '?'.
-            string rcvdString = ASCIIEncoder.GetString(buffer);
-            string sendString = "";
-            sendString += rcvdString;
-            Byte[] byteArray = ASCIIEncoder.GetBytes(sendString);
+            // The bytes go out as they are.
+            Byte[] byteArray = buffer;
 
-            if (this.udpListener != null && this.udpListener.Client.Connected && true == m_bAtLeastOneClientConnected)
+            // A UDP socket can send once it is bound; it counts as connected only after Connect.
+            if (this.udpListener != null && this.udpListener.Client.IsBound && true == m_bAtLeastOneClientConnected)
             {
                 // Replies go to the address of the last sender, but on UdpClientPort rather than
                 // the port it sent from.
@@ -269,12 +281,10 @@ namespace NetworkUtils
 
                 udpListener.Client.SendTo(byteArray,m_RemoteUdpIpEndPoint);              
             }
-            else if (this.udpClient != null && this.udpClient.Client.Connected)
+            else if (this.udpClient != null && this.udpClient.Client.IsBound)
             {                
-                // Before anything is received, this targets the client's own loopback address on
-                // UdpServerPort.
-                m_RemoteUdpIpEndPoint.Port = UdpServerPort;
-                udpClient.Client.SendTo(byteArray, this.m_RemoteUdpIpEndPoint);
+                // The client sends to the server endpoint that Start stored.
+                udpClient.Client.SendTo(byteArray, this.m_serverEndPoint);
             }
         }
 

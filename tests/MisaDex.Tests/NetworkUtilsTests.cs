@@ -11,9 +11,10 @@ namespace MisaDex.Tests
 {
     public class NetworkUtilsTests
     {
+        // One character a byte, bytes above 127 included.
         static string Text(byte[] bytes)
         {
-            return Encoding.ASCII.GetString(bytes);
+            return Encoding.GetEncoding("iso-8859-1").GetString(bytes);
         }
 
         // Handlers run on the connections' threads; the lists are read under their own lock.
@@ -58,6 +59,20 @@ namespace MisaDex.Tests
             Assert.True(TestHelpers.WaitFor(() => Has(clientGot, "\u0002\u0004\u0003")));
             client.Stop();
             server.Stop();
+
+            // Both start again after Stop.
+            serverSide = null;
+            server.TcpPort = TestHelpers.FreePort();
+            server.StartServer();
+            Assert.True(TestHelpers.WaitForTcpListener(server.TcpPort));
+            client.StartClient(IPAddress.Loopback, server.TcpPort);
+            Assert.True(client.Send("again"));
+            Assert.True(TestHelpers.WaitFor(() => Has(serverGot, "\u0002again\u0003")));
+            Assert.True(TestHelpers.WaitFor(() => serverSide != null));
+            Assert.True(server.Send("back", serverSide));
+            Assert.True(TestHelpers.WaitFor(() => Has(clientGot, "\u0002back\u0003")));
+            client.Stop();
+            server.Stop();
         }
 
         [Fact]
@@ -99,6 +114,9 @@ namespace MisaDex.Tests
             client.StartClient("localhost", TestHelpers.FreePort());
             Assert.True(client.ConnectionFailed);
             Assert.False(client.Send("lost"));
+
+            client.StartClient("update-server.example", TestHelpers.FreePort());
+            Assert.True(client.ConnectionFailed);
         }
 
         [Fact]
@@ -116,8 +134,52 @@ namespace MisaDex.Tests
             Assert.True(TestHelpers.WaitFor(() => Has(serverGot, "hello")));
             server.SendData("hi");
             Assert.True(TestHelpers.WaitFor(() => Has(clientGot, "hi")));
+            client.SendData((byte)200);
+            Assert.True(TestHelpers.WaitFor(() => Has(serverGot, "\u00c8")));
+
+            // Stop reports a disconnect, three zero bytes, and hands on no datagram again.
             client.Stop();
             server.Stop();
+            Assert.True(TestHelpers.WaitFor(() => Has(serverGot, "\0\0\0")));
+            Assert.False(TestHelpers.WaitFor(() => { lock (serverGot) return serverGot.Count(m => m == "\u00c8") > 1; }, 300));
+
+            // Both start again after Stop.
+            server.Start(null);
+            Assert.True(TestHelpers.WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == serverPort)));
+            client.Start(null);
+            client.SendData("again");
+            Assert.True(TestHelpers.WaitFor(() => Has(serverGot, "again")));
+            client.Stop();
+            server.Stop();
+        }
+
+        [Fact]
+        public void UdpClientSendsToTheServerEndpointItWasGiven()
+        {
+            // The server is on another address than the client's own 127.0.0.1.
+            using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+            {
+                UdpConnection client = new UdpConnection(UdpConnection.UdpPurposes.UdpClient) { UdpClientPort = TestHelpers.FreePort() };
+                client.Start((c, cl, msg) => { }, (IPEndPoint)peer.Client.LocalEndPoint);
+                client.SendData("hello");
+                peer.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                Assert.Equal("hello", Text(peer.Receive(ref from)));
+                client.Stop();
+            }
+        }
+
+        [Fact]
+        public void UdpServerOnAPortInUseSetsConnectionFailed()
+        {
+            // Mono shares a port between sockets that allow it: this one does not.
+            using (UdpClient other = new UdpClient { ExclusiveAddressUse = true })
+            {
+                other.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
+                UdpConnection server = new UdpConnection(UdpConnection.UdpPurposes.UdpServer) { UdpServerPort = ((IPEndPoint)other.Client.LocalEndPoint).Port };
+                server.Start((c, cl, msg) => { });
+                Assert.True(TestHelpers.WaitFor(() => server.ConnectionFailed));
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Stubs;
 using Xunit;
@@ -78,12 +79,18 @@ namespace MisaDex.Tests
         }
 
         [Fact]
-        public void RefusedConnectionShowsCouldNotConnectForTenSeconds()
+        public void RefusedOrUnresolvedConnectionShowsCouldNotConnectForTenSeconds()
         {
             form.Updater.CheckForUpdates(new IPEndPoint(IPAddress.Loopback, TestHelpers.FreePort()));
             Assert.True(TestHelpers.WaitFor(() => HasItem("UpdateCheckCouldNotConnect")));
             Assert.False(TestHelpers.WaitFor(() => !HasItem("UpdateCheckCouldNotConnect"), 9000));
             Assert.True(TestHelpers.WaitFor(() => !HasItem("UpdateCheckCouldNotConnect"), 3000));
+
+            Settings.UpdateHost = "update-server.example";
+            form.Updater.CheckForUpdates();
+            Assert.True(TestHelpers.WaitFor(() => HasItem("UpdateCheckCouldNotConnect")));
+            Assert.True(TestHelpers.WaitFor(() => form.Updater.fileServerConnection == null));
+            Assert.True(TestHelpers.WaitFor(() => !HasItem("UpdateCheckCouldNotConnect"), 12000));
         }
 
         [Fact]
@@ -108,6 +115,9 @@ namespace MisaDex.Tests
             Assert.Equal(exe.Length, progress.Maximum);
             Assert.Equal(exe.Length, progress.Value);
             Assert.Null(form.Updater.fileServerConnection);
+
+            // A chunk is whole only with its header: code, space, length, space.
+            Assert.Equal(7 + 4000, AutoUpdater.GetRequiredByteCount(Encoding.ASCII.GetBytes("\t 4000 ")));
         }
 
         [Fact]
