@@ -269,9 +269,6 @@ namespace NetworkUtils
                 return;
             }
 
-            // The bytes go out as they are.
-            Byte[] byteArray = buffer;
-
             // A UDP socket can send once it is bound; it counts as connected only after Connect.
             if (this.udpListener != null && this.udpListener.Client.IsBound && true == m_bAtLeastOneClientConnected)
             {
@@ -279,12 +276,12 @@ namespace NetworkUtils
                 // the port it sent from.
                 m_RemoteUdpIpEndPoint.Port = UdpClientPort;
 
-                udpListener.Client.SendTo(byteArray,m_RemoteUdpIpEndPoint);              
+                udpListener.Client.SendTo(buffer,m_RemoteUdpIpEndPoint);              
             }
             else if (this.udpClient != null && this.udpClient.Client.IsBound)
             {                
                 // The client sends to the server endpoint that Start stored.
-                udpClient.Client.SendTo(byteArray, this.m_serverEndPoint);
+                udpClient.Client.SendTo(buffer, this.m_serverEndPoint);
             }
         }
 
