@@ -181,7 +181,7 @@ namespace NetworkUtils
 		{
 			// START_BYTE must differ from 0xff, its initial value, or this throws
 			// DivideByZeroException. Call a Setup overload before starting.
-			if (START_BYTE == 0xff) { int n = 0; int j = 7 / n; }
+			if (START_BYTE == 0xff) throw new DivideByZeroException();
 			m_bConnectionFailed = false;
 			m_bKeepRunning = true;
 			switch (m_Purpose)
@@ -226,8 +226,7 @@ namespace NetworkUtils
 					tcpClient.Close();
 					tcpClient = null;
 				}
-				string str = e.ToString();
-				Console.WriteLine(str);
+				Console.WriteLine(e);
 				return false;
 			}
 
@@ -369,8 +368,7 @@ namespace NetworkUtils
 					byte[] temp = new byte[message.Length + nBytesThisPacket];
 					System.Buffer.BlockCopy(message, 0, temp, 0, message.Length);
 					System.Buffer.BlockCopy(split, 0, temp, message.Length, nBytesThisPacket);
-					message = new byte[temp.Length];
-					System.Buffer.BlockCopy(temp, 0, message, 0, temp.Length);
+					message = temp;
 				}
 
 				// Any bytes beyond the expected count are delivered in this message, not carried
