@@ -108,17 +108,15 @@ namespace NetworkUtils
         private void StartUdpClient()
         {
             // The client always binds to loopback, whatever Ip holds.
-            IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), (int)this.UdpClientPort);
+            IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), this.UdpClientPort);
 
             try
             {
                 this.udpClient = new UdpClient(clientEndPoint);
-                this.m_RemoteUdpIpEndPoint = clientEndPoint;
             }
             catch (Exception ex)
             {
-                string err = ex.ToString();
-                Console.WriteLine(err);
+                Console.WriteLine(ex);
                 m_bConnectionFailed = true;
                 return;
             }
@@ -131,7 +129,6 @@ namespace NetworkUtils
 
         private void ListenForUdpClients()
         {
-            IPEndPoint serverEndPoint = new IPEndPoint(IPAddress.Any, this.UdpServerPort);
             try
             {
                 udpListener = new UdpClient(this.UdpServerPort);
@@ -139,14 +136,11 @@ namespace NetworkUtils
             catch (Exception ex)
             {
                 // The port is taken. This runs on its own thread, so the failure is flagged here.
-                string err = ex.ToString();
-                Console.WriteLine(err);
+                Console.WriteLine(ex);
                 m_bConnectionFailed = true;
                 return;
             }
             byte[] rcvBuffer = new byte[1024 * 4];
-
-            ASCIIEncoding ASCIIEncoder = new ASCIIEncoding();
 
             while (this.KeepRunning)
             {
@@ -162,8 +156,7 @@ namespace NetworkUtils
                 {
                     m_bAtLeastOneClientConnected = false;
                     ReportDisconnect(null);
-                    string err = ex.ToString();
-                    Console.WriteLine(err);
+                    Console.WriteLine(ex);
                     continue;
                 }
                 
@@ -188,11 +181,8 @@ namespace NetworkUtils
 
         private void HandleUdpComm(object client)
         {
-            UdpClient tcpClient = (UdpClient)client;
+            UdpClient receivingClient = (UdpClient)client;
             byte[] rcvBuffer = new byte[1024 * 4];
-            
-            ASCIIEncoding ASCIIEncoder = new ASCIIEncoding();
-            IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 3000);
 
             while (this.KeepRunning)
             {
@@ -214,9 +204,9 @@ namespace NetworkUtils
                 }
             }
 
-            if (tcpClient != null)
+            if (receivingClient != null)
             {
-                tcpClient.Close();
+                receivingClient.Close();
             }
         }
 
