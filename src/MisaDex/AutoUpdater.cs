@@ -74,7 +74,7 @@ namespace MisaDex
             updater.MainForm.AddKeyToMenu(checkingForUpdatesMenuItem);
 
             updater.fileServerConnection = new TcpConnection(updater.RcvFileServerMessage);
-            updater.fileServerConnection.Setup(2, 3, 4, 9); // STX ETX EOT TAB
+            updater.fileServerConnection.Setup((byte)FileMsgCodes.MSG_START, (byte)FileMsgCodes.MSG_END, (byte)FileMsgCodes.DISCONNECT, (byte)FileMsgCodes.FILE_DATA_INDENTTED);
 
             if (serverEndPoint == null)
             {

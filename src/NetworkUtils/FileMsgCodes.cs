@@ -2,8 +2,8 @@ namespace NetworkUtils
 {
 	/// <summary>
 	/// The byte codes of the update protocol, shared by MisaDex and its update server. The first
-	/// four are the markers given to TcpConnection.Setup(2, 3, 4, 9); each other code starts a
-	/// message, and none of them is a space.
+	/// four are the markers given to TcpConnection.Setup: STX, ETX, EOT and TAB; each other code
+	/// starts a message, and none of them is a space.
 	/// </summary>
 	public enum FileMsgCodes : byte
 	{

@@ -32,7 +32,7 @@ namespace Stubs
         {
             this.folder = folder;
             connection = new TcpConnection(Receive, ClientConnected, ClientDisconnected);
-            connection.Setup(2, 3, 4, 9); // STX ETX EOT TAB
+            connection.Setup((byte)FileMsgCodes.MSG_START, (byte)FileMsgCodes.MSG_END, (byte)FileMsgCodes.DISCONNECT, (byte)FileMsgCodes.FILE_DATA_INDENTTED);
             connection.TcpPort = port;
         }
 
