@@ -454,7 +454,7 @@ namespace MisaDex
                     case "WindowWid":
                         if (int.TryParse(node.InnerText, out TempInt))
                         {
-                            WindowWid = int.Parse(node.InnerText);
+                            WindowWid = TempInt;
                         }
                         break;
 
