@@ -3,7 +3,6 @@ namespace NetworkUtils
 	using System;
 	using System.Net.Sockets;
 	using System.Threading;
-	using System.Windows.Forms;
 
 	public partial class TcpConnection
 	{

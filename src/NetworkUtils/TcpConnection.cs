@@ -5,7 +5,6 @@ namespace NetworkUtils
 	using System.Net.Sockets;
 	using System.Text;
 	using System.Threading;
-	using System.Windows.Forms;
 
     public partial class TcpConnection
     {
